@@ -461,13 +461,13 @@ namespace CajadoDeOdin
                 // cross-section turns by psi, and the cubic term lowers the vertex so the staff
                 // keeps roughly its length. At full deflection 0.454 the tip drops by about 0.181
                 // and psi is about 58°.
-                float theta = deflection * frac * frac;
+                float shift = deflection * frac * frac;
                 double psi = Math.Atan(2.0 * deflection * frac / AssetLength);
                 float cpsi = (float)Math.Cos(psi);
                 float spsi = (float)Math.Sin(psi);
 
                 float along = v.x * dirX + v.z * dirZ;
-                float lateral = theta + along * (cpsi - 1f);
+                float lateral = shift + along * (cpsi - 1f);
                 float drop = along * spsi + deflection * deflection * frac * frac * frac / (2f * AssetLength);
 
                 _work[i] = new Vector3(v.x + dirX * lateral, v.y - drop, v.z + dirZ * lateral);
