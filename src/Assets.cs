@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using Jotunn.Managers;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace CajadoDeOdin
 {

@@ -1,15 +1,7 @@
-// Stand-in for two namespaces of Unity's UnityEngine assembly: see UnityEngine.cs.
+// Stand-in for the namespace UnityEngine.Audio of Unity's UnityEngine assembly: see UnityEngine.cs.
 namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object
-    {
-    }
-}
-
-namespace UnityEngine.Rendering
-{
-    /// <summary>Here for the namespace, which Assets.cs imports.</summary>
-    public enum ShadowCastingMode
     {
     }
 }
