@@ -10,11 +10,11 @@ namespace CajadoDeOdin
         Escudo = 2,
     }
 
+    /// <summary>
+    /// Golpe sounds when the attack fires, Acerto when it hits.
+    /// </summary>
     public enum SoundTrigger
     {
-        /// <summary>
-        /// Golpe sounds when the attack fires, Acerto when it hits.
-        /// </summary>
         Golpe = 0,
         Acerto = 1,
     }
